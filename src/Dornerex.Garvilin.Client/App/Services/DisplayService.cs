@@ -1,5 +1,5 @@
 using App.Dto;
-using AppConfig;
+using static App.AppConfig;
 using log4net;
 using Newtonsoft.Json;
 using System.IO.Ports;
