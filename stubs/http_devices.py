@@ -124,6 +124,8 @@ class YoctoHub(Handler):
 
 
 if __name__ == "__main__":
+    for name, defaults in (("relay", RELAY), ("ups", UPS), ("yocto", YOCTO)):
+        state(name, defaults)
     servers = [ThreadingHTTPServer(("127.0.0.1", port), handler)
                for port, handler in ((8081, RelayBoard), (8082, Ups), (4444, YoctoHub))]
     for server in servers[1:]:

@@ -44,6 +44,7 @@ def run_ecu():
 
 
 def run_display():
+    state("display", DISPLAY)
     master, slave = open_pty("ttyDISPLAY")
     read = lambda: os.read(master, 1)[0]
     while True:
