@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using App.Services;
 using Microsoft.Azure.Devices.Client;
 using Newtonsoft.Json.Linq;
@@ -6,6 +7,23 @@ namespace App.Tests
 {
     public class HubJobsTests : HubTest
     {
+        [Fact]
+        public void Start_ConnectsWithCommandLineSettings_SendsStatus_StopsOnCtrlC()
+        {
+            using var watch = Process.Start(new ProcessStartInfo("mosquitto_sub", "-h 127.0.0.1 -t devices/kiosk-start/messages/events/# -C 1 -W 60") { RedirectStandardOutput = true })!;
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+            foreach (var arg in new[] { "App.dll", "--AppConfig:DeviceId=kiosk-start", "--AppConfig:ConnectionString=HostName=127.0.0.1:1883;DeviceId=kiosk-start" }) start.ArgumentList.Add(arg);
+            using var app = Process.Start(start)!;
+            var output = app.StandardOutput.ReadToEndAsync();
+
+            var message = JObject.Parse(watch.StandardOutput.ReadToEnd());
+            Process.Start("kill", $"-INT {app.Id}").WaitForExit();
+
+            Assert.True(app.WaitForExit(30000), "the program did not stop on Ctrl-C");
+            Assert.Equal("kiosk-start", (string?)message["IotDeviceId"]);
+            Assert.Contains("App - End", output.Result);
+        }
+
         [Fact]
         public async Task TestMethod_AnswersWithItsName()
         {
