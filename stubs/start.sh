@@ -8,7 +8,10 @@ mkdir -p "$run"
 
 stop() {
     for pidfile in "$run"/*.pid; do
-        [ -e "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null || true
+        [ -e "$pidfile" ] || continue
+        pid=$(cat "$pidfile")
+        kill "$pid" 2>/dev/null || true
+        for i in $(seq 1 50); do kill -0 "$pid" 2>/dev/null && sleep 0.1 || break; done
         rm -f "$pidfile"
     done
 }
