@@ -66,7 +66,7 @@ class Ups(Handler):
 
     def do_POST(self):
         s = state("ups", UPS)
-        body = self.rfile.read(int(self.headers.get("Content-Length", 0)) or 0)
+        body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
         path = urlparse(self.path).path
         if path == "/oauth2/token":
             creds = json.loads(body or "{}")

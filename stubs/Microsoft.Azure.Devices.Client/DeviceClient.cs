@@ -5,7 +5,7 @@
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Net;
-using System.Text;
+using System.Text.Json;
 using Microsoft.Azure.Devices.Client.Exceptions;
 using MQTTnet;
 
@@ -171,12 +171,12 @@ namespace Microsoft.Azure.Devices.Client
                 }
                 catch (Exception ex)
                 {
-                    response = new MethodResponse(Encoding.UTF8.GetBytes($"{{\"message\":\"{ex.Message}\"}}"), 500);
+                    response = new MethodResponse(JsonSerializer.SerializeToUtf8Bytes(new { message = ex.Message }), 500);
                 }
             }
             else
             {
-                response = new MethodResponse(Encoding.UTF8.GetBytes($"{{\"message\":\"Method {name} not implemented\"}}"), 501);
+                response = new MethodResponse(JsonSerializer.SerializeToUtf8Bytes(new { message = $"Method {name} not implemented" }), 501);
             }
             await PublishAsync($"$iothub/methods/res/{response.Status}/?$rid={rid}", response.Result);
         }
