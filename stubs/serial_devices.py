@@ -68,14 +68,14 @@ def run_display():
                 update("display", {"source": cmd[1:].decode()})
         elif cmd[0] == 0x9D:
             if cmd[1] != 0x3F:
-                update("display", {"gamma": chr(cmd[1])})
-            answer = state("display")["gamma"].encode()
+                s = update("display", {"gamma": chr(cmd[1])})
+            answer = s["gamma"].encode()
         else:
             key = VALUES[cmd[0]]
             if cmd[1] != 0x3F:
                 cmd += bytes([read()])
-                update("display", {key: int(cmd[1:].decode(), 16)})
-            answer = f"{state('display')[key]:02X}".encode()
+                s = update("display", {key: int(cmd[1:].decode(), 16)})
+            answer = f"{s[key]:02X}".encode()
         termios.tcflush(slave, termios.TCIFLUSH)  # drop answers nobody read
         os.write(master, cmd + answer)
 

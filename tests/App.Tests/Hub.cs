@@ -38,7 +38,6 @@ namespace App.Tests
 
         private static async Task StartAsync()
         {
-            new ConfigurationBuilder().AddJsonFile("appsettings.json").Build().GetSection("AppConfig").Bind(Program.Config);
             Program.DeviceClient = DeviceClient.CreateFromConnectionString(Program.Config.ConnectionString, TransportType.Mqtt);
             await DirectMethodService.Init();
 
