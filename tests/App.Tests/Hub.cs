@@ -27,6 +27,8 @@ namespace App.Tests
         protected HubTest()
         {
             File.Delete(Program.Config.LocalStoreFilePath);
+            // the binder adds to lists that already exist: clear them so each test has appsettings.json's commands
+            Program.Config.ExecDisplayCommands = Program.Config.ExecOutOfOrderDisplayCommand = Program.Config.ExecNormalStatusDisplayCommand = null!;
             new ConfigurationBuilder().AddJsonFile("appsettings.json").Build().GetSection("AppConfig").Bind(Program.Config);
             Stub.Set("ecu", new { internalTemp = 25.4 });
             Stub.Set("ups", new { mode = "Online" });

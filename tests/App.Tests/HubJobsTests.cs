@@ -16,10 +16,20 @@ namespace App.Tests
             using var app = Process.Start(start)!;
             var output = app.StandardOutput.ReadToEndAsync();
 
-            var message = JObject.Parse(watch.StandardOutput.ReadToEnd());
-            Process.Start("kill", $"-INT {app.Id}").WaitForExit();
+            JObject message;
+            bool stopped;
+            try
+            {
+                message = JObject.Parse(watch.StandardOutput.ReadToEnd());
+            }
+            finally
+            {
+                Process.Start("kill", $"-INT {app.Id}").WaitForExit();
+                stopped = app.WaitForExit(30000);
+                if (!stopped) app.Kill(true);
+            }
 
-            Assert.True(app.WaitForExit(30000), "the program did not stop on Ctrl-C");
+            Assert.True(stopped, "the program did not stop on Ctrl-C");
             Assert.Equal("kiosk-start", (string?)message["IotDeviceId"]);
             Assert.Contains("App - End", output.Result);
         }

@@ -70,9 +70,12 @@ namespace App.Tests
             var on = await StatusAfter("ApplyTurnDisplayOffSettings", new { HolTimeOffFrom = At(30), HolTimeOffTo = At(60), WdTimeOffFrom = At(-1), WdTimeOffTo = At(-2), WkndTimeOffFrom = At(-1), WkndTimeOffTo = At(-2) });
             Assert.Equal((70, "on", 70), ((int)on["DBacklightLevel"]!, (string?)Stub.Read("display")["soft"], (int)Stub.Read("display")["backlight"]!));
 
-            // not a holiday: today's weekday or weekend window, across midnight, holds now
+            // not a holiday: today's kind of window (weekday or weekend, across midnight) holds now, the other doesn't
             Program.Config.Holidays = "";
-            off = await StatusAfter("SetDeviceStatus", new { statusId = (int)MainExecService.DeviceStatus.Active });
+            var weekend = now.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday;
+            var (holds, other) = ((From: At(-1), To: At(-2)), (From: At(30), To: At(60)));
+            var (weekday, weekendWindow) = weekend ? (other, holds) : (holds, other);
+            off = await StatusAfter("ApplyTurnDisplayOffSettings", new { WdTimeOffFrom = weekday.From, WdTimeOffTo = weekday.To, WkndTimeOffFrom = weekendWindow.From, WkndTimeOffTo = weekendWindow.To });
             Assert.Equal((0, "off", 0), ((int)off["DBacklightLevel"]!, (string?)Stub.Read("display")["soft"], (int)Stub.Read("display")["backlight"]!));
         }
 
