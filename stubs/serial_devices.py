@@ -6,7 +6,9 @@
   firmware; 98 3F the source ("P1", "H1", "A1"), 98 plus a source switches it; C8 30/31 LCD soft off/on.
 State: /tmp/kiosk-stubs/ecu.json and display.json (see stub_state.py).
 """
+import fcntl
 import os
+import struct
 import termios
 import threading
 import time
@@ -38,8 +40,8 @@ def run_ecu():
         s = state("ecu", ECU)
         fields = [str(f) for f in s["fans"]] + [str(s["internalTemp"]), str(s["intakeTemp"]), s["airFilters"],
                                                 s["enclosure"], s["flags"], f"{int(time.time() - started)}s"]
-        termios.tcflush(slave, termios.TCIFLUSH)  # a reader gets the current line, not a backlog
-        os.write(master, (", ".join(fields) + "\r").encode())
+        if struct.unpack("i", fcntl.ioctl(slave, termios.FIONREAD, b"\0" * 4))[0] == 0:  # at most one line queued
+            os.write(master, (", ".join(fields) + "\r").encode())
         time.sleep(0.2)
 
 
