@@ -24,7 +24,7 @@ namespace App
 
         static async Task Main(string[] args)
         { 
-            var xml = new System.Xml.XmlDocument(); xml.Load(System.IO.File.OpenRead("./log4net.config"));
+            var xml = new System.Xml.XmlDocument(); xml.Load("./log4net.config");
             log4net.Config.XmlConfigurator.Configure(LogManager.CreateRepository(System.Reflection.Assembly.GetEntryAssembly(), typeof(log4net.Repository.Hierarchy.Hierarchy)), xml["log4net"]);
             try
             {

@@ -3,7 +3,7 @@
   ?r1=1 / ?r1=0 switch relay 1 on/off, ?pl1=1 turns it off and back on after pulseSeconds; r2/pl2 for relay 2.
 - UPS network card (port 8082): POST /oauth2/token gives a Bearer token for the configured user only; with it
   GET /status, /output, /powerBank, /powerService/, /powerService/suppliers/{id},
-  POST /powerService/suppliers/{id}/actions/powerDown|powerCycle.
+  POST /powerService/suppliers/{id}/actions/powerDown|powerCycle (answered 409 while rejectActions is true).
 - Yoctopuce hub (port 4444): GET /api/{function id}.json answers the function's JSON, 404 for an unknown id.
 State: /tmp/kiosk-stubs/relay.json, ups.json, yocto.json (see stub_state.py).
 """
@@ -18,7 +18,7 @@ from stub_state import state, update
 RELAY = {"Relay1": "ON", "Relay2": "ON", "pulseSeconds": 2}
 UPS = {
     "username": "admin", "password": "stub-secret",
-    "mode": "Online", "activePower": 180, "voltage": 229.6, "health": "Good", "remainingTime": 1800,
+    "mode": "Online", "rejectActions": False, "activePower": 180, "voltage": 229.6, "health": "Good", "remainingTime": 1800,
     "suppliers": {
         "1": {"name": "Main outlet", "state": "on", "powerDowns": 0, "powerCycles": 0},
         "2": {"name": "Group 1", "state": "on", "powerDowns": 0, "powerCycles": 0},
@@ -80,6 +80,8 @@ class Ups(Handler):
         parts = path.strip("/").split("/")  # powerService/suppliers/{id}/actions/{action}
         if len(parts) == 5 and parts[:2] == ["powerService", "suppliers"] and parts[2] in s["suppliers"]:
             supplier = s["suppliers"][parts[2]]
+            if s.get("rejectActions"):
+                return self.answer(409, {"error": "action rejected"})
             if parts[4] == "powerDown":
                 supplier.update(state="off", powerDowns=supplier["powerDowns"] + 1)
             elif parts[4] == "powerCycle":

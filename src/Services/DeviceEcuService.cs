@@ -51,8 +51,8 @@ namespace App.Services
                 if (parts.Length > 6 && int.TryParse(parts[6].Trim(), out i)) dto.EFan4Speed = i;
                 if (parts.Length > 7 && int.TryParse(parts[7].Trim(), out i)) dto.EFan4Target = i;
 
-                if (parts.Length > 8 && double.TryParse(parts[8].Trim(), out double d)) dto.EInternalTemp = d;
-                if (parts.Length > 9 && double.TryParse(parts[9].Trim(), out d)) dto.EIntakeTemp = d;
+                if (parts.Length > 8 && double.TryParse(parts[8].Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d)) dto.EInternalTemp = d;
+                if (parts.Length > 9 && double.TryParse(parts[9].Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) dto.EIntakeTemp = d;
 
                 if (parts.Length > 10) dto.EAirFilters = parts[10].Trim();
 

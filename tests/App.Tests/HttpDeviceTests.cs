@@ -43,7 +43,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public async Task UpsGroupReset_CyclesOnlyItsOwnGroup()
+        public async Task UpsGroupReset_CyclesOnlyItsOwnGroup_ReportsRejectedCycle()
         {
             foreach (var (group, supplier, other) in new[] { (1, "2", "3"), (2, "3", "2") })
             {
@@ -55,6 +55,10 @@ namespace App.Tests
                 Assert.Equal((int)before[supplier]!["powerCycles"]! + 1, (int)after[supplier]!["powerCycles"]!);
                 Assert.Equal(before[other]!.ToString(), after[other]!.ToString());
             }
+
+            Stub.Set("ups", new { rejectActions = true });
+            var (status, result) = await Call("UpsGroup1Reset");
+            Assert.Equal((500, "Ups api call error: Response status code does not indicate success: 409 (Conflict)."), (status, (string?)result));
         }
 
         [Fact]
@@ -66,7 +70,7 @@ namespace App.Tests
             var (status, result) = await Call("UpsShutdown");
 
             Assert.Equal(500, status);
-            Assert.Equal("Ups authentication failed: Failed to get access token", (string?)result);
+            Assert.Equal("Ups authentication failed: Ups api call error: Response status code does not indicate success: 401 (Unauthorized).", (string?)result);
             Assert.Equal(before, Stub.Read("ups")["suppliers"]!.ToString());
         }
 

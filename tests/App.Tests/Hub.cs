@@ -31,7 +31,7 @@ namespace App.Tests
             Program.Config.ExecDisplayCommands = Program.Config.ExecOutOfOrderDisplayCommand = Program.Config.ExecNormalStatusDisplayCommand = null!;
             new ConfigurationBuilder().AddJsonFile("appsettings.json").Build().GetSection("AppConfig").Bind(Program.Config);
             Stub.Set("ecu", new { internalTemp = 25.4 });
-            Stub.Set("ups", new { mode = "Online" });
+            Stub.Set("ups", new { mode = "Online", rejectActions = false });
             Stub.Set("display", new { source = "P1", backlight = 70 });
             Stub.Set("touchmatrix", new { enabled = true });
             Started.Value.Wait();

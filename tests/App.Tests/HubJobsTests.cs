@@ -100,9 +100,9 @@ namespace App.Tests
         }
 
         [Fact]
-        public async Task ExecLoop_RunsPythonScript()
+        public async Task ExecLoop_RunsPythonScript_StopsItAfterTimeout()
         {
-            var folder = Directory.CreateTempSubdirectory().FullName;
+            var folder = Directory.CreateTempSubdirectory("python script ").FullName;
             Program.Config.PythonFile = Path.Combine(folder, "script.py");
             File.WriteAllText(Program.Config.PythonFile, "import os\nopen('ran.txt', 'w').write(os.getcwd())\n");
             using var cts = new CancellationTokenSource();
@@ -113,6 +113,18 @@ namespace App.Tests
             await loop;
 
             Assert.Equal(folder, File.ReadAllText(Path.Combine(folder, "ran.txt")));
+
+            // a script that outlasts PythonExecTimeout is stopped, not left running
+            Program.Config.PythonExecTimeout = 500;
+            File.WriteAllText(Program.Config.PythonFile, "import time\ntime.sleep(2)\nopen('late.txt', 'w').write('late')\n");
+            using var second = new CancellationTokenSource();
+            loop = MainExecService.StartExecLoopAsync(second.Token);
+            NextStatus();
+            second.Cancel();
+            await loop;
+            await Task.Delay(2500);
+
+            Assert.False(File.Exists(Path.Combine(folder, "late.txt")), "the timed out script kept running");
         }
 
         [Fact]

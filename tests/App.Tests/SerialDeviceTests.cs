@@ -1,3 +1,4 @@
+using System.Globalization;
 using App.Services;
 
 namespace App.Tests
@@ -22,7 +23,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public async Task StatusMessage_CarriesEcuAndDisplayReadings()
+        public async Task StatusMessage_CarriesEcuAndDisplayReadings_InCommaDecimalLocaleAndDefaultTimeouts()
         {
             Stub.Set("ecu", new { fans = new[] { 1200, 2300, 1100, 2300, 5, 2200, 0, 0 }, internalTemp = 31.5, intakeTemp = 22.1, airFilters = "dirty", enclosure = "open", flags = "0204_0000" });
             Stub.Set("display", new { brightness = 90, gamma = "C", firmware = "FW998877" });
@@ -34,6 +35,21 @@ namespace App.Tests
             Assert.Equal(("ACTIVATED", "HEATER ON"), ((string?)message["ETempProtection"], (string?)message["EHaterStatus"]));
             Assert.True((int)message["EUptime"]! >= 0);
             Assert.Equal((90, 2.6m, "FW998877", "Display Port"), ((int)message["DBrightness"]!, (decimal)message["DGammaValue"]!, (string?)message["DFirmware"], (string?)message["DSource"]));
+            Assert.Null(message["Errors"]);
+
+            // a comma-decimal locale, and display timeouts left at 0 (the port's default)
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            (Program.Config.DisplayReadTimeout, Program.Config.DisplayWriteTimeout) = (0, 0);
+            try
+            {
+                await MainExecService.SendDeviceStatus();
+                message = NextStatus();
+            }
+            finally
+            {
+                (Program.Config.DisplayReadTimeout, Program.Config.DisplayWriteTimeout) = (1000, 1000);
+            }
+            Assert.Equal((31.5, 22.1, 90), ((double)message["EInternalTemp"]!, (double)message["EIntakeTemp"]!, (int)message["DBrightness"]!));
             Assert.Null(message["Errors"]);
         }
 

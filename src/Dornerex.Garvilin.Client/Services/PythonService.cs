@@ -21,7 +21,7 @@ namespace App.Services
             using (Process process = new Process())
             {
                 process.StartInfo.FileName = Program.Config.PythonExe;
-                process.StartInfo.Arguments = Program.Config.PythonFile;
+                process.StartInfo.ArgumentList.Add(Program.Config.PythonFile);
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardError = true;
@@ -68,16 +68,18 @@ namespace App.Services
                         {
                             if (process.ExitCode == 0)
                             {
-                                _log.Debug($"Process [{process.StartInfo.FileName} {process.StartInfo.Arguments}] executed successfully with exit code: {process.ExitCode}\nSTDOUT: [{output}]\nSTDERROR: [{error}]");
+                                _log.Debug($"Process [{process.StartInfo.FileName} {Program.Config.PythonFile}] executed successfully with exit code: {process.ExitCode}\nSTDOUT: [{output}]\nSTDERROR: [{error}]");
                             }
                             else
                             {
-                                _log.Error($"Process [{process.StartInfo.FileName} {process.StartInfo.Arguments}] execution failed with exit code: {process.ExitCode}\nSTDOUT: [{output}]\nSTDERROR: [{error}]");
+                                _log.Error($"Process [{process.StartInfo.FileName} {Program.Config.PythonFile}] execution failed with exit code: {process.ExitCode}\nSTDOUT: [{output}]\nSTDERROR: [{error}]");
                             }
                         }
                         else
                         {
-                            _log.Error($"Process [{process.StartInfo.FileName} {process.StartInfo.Arguments}] execution timed out [{Program.Config.PythonExecTimeout}]\nSTDOUT: [{output}]\nSTDERROR: [{error}]");
+                            _log.Error($"Process [{process.StartInfo.FileName} {Program.Config.PythonFile}] execution timed out [{Program.Config.PythonExecTimeout}]\nSTDOUT: [{output}]\nSTDERROR: [{error}]");
+                            process.Kill(true);
+                            process.WaitForExit();  // its output handlers are done before the wait handles are disposed
                         }
                     }
                 }

@@ -133,7 +133,7 @@ namespace App.Services
 
                         try
                         {
-                            var command = client.CreateCommand(cmd);
+                            using var command = client.CreateCommand(cmd);
                             if (Program.Config.SshCmdTimeoutSeconds != null)
                             {
                                 command.CommandTimeout = TimeSpan.FromSeconds((double)Program.Config.SshCmdTimeoutSeconds);

@@ -191,7 +191,7 @@ namespace App.Services
             {
                 using (var httpClientHandler = new HttpClientHandler())
                 {
-                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => true;
+                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None;
                     using (var client = new HttpClient(httpClientHandler))
                     {
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -219,7 +219,7 @@ namespace App.Services
             {
                 using (var httpClientHandler = new HttpClientHandler())
                 {
-                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => true;
+                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None;
                     using (var client = new HttpClient(httpClientHandler))
                     {
                         if (!string.IsNullOrEmpty(accessToken)) {
@@ -231,6 +231,7 @@ namespace App.Services
                             if (Program.Config.DebugMode) {
                                 _log.Debug($"DoJsonPostRequest [{url}] response ({response.StatusCode}): {content}");
                             }
+                            response.EnsureSuccessStatusCode();
                             return content;
                         }
                     }

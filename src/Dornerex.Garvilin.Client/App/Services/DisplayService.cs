@@ -74,8 +74,8 @@ namespace App.Services
             using (var port = new SerialPort(Program.Config.DisplayPortName, Program.Config.DisplayBaudRate, (Parity)Program.Config.DisplayParity, Program.Config.DisplayDataBits, (StopBits)Program.Config.DisplayStopBits))
             {
                 port.Handshake = Handshake.None;
-                port.ReadTimeout = Program.Config.DisplayReadTimeout;
-                port.WriteTimeout = Program.Config.DisplayWriteTimeout;
+                if (Program.Config.DisplayReadTimeout != 0) port.ReadTimeout = Program.Config.DisplayReadTimeout;
+                if (Program.Config.DisplayWriteTimeout != 0) port.WriteTimeout = Program.Config.DisplayWriteTimeout;
                 port.Open();
                 _log.Debug("Port opened");
 
@@ -664,6 +664,7 @@ namespace App.Services
                 catch (Exception ex)
                 {
                     _log.Error($"GetDisplaySource - error: {ex.Message}", ex is ApplicationException ? null : ex);
+                    dto.AddError($"Display - {ex.Message}");
                 }
             }
         }
@@ -715,6 +716,10 @@ namespace App.Services
                     if (tryCnt > 1 && Program.Config.DisplayWriteRetryTimeout > 0)
                     {
                         Thread.Sleep(Program.Config.DisplayWriteRetryTimeout);
+                    }
+                    if (tryCnt > 1)
+                    {
+                        port.DiscardInBuffer();     // late bytes of the failed try
                     }
 
                     hex = hex.Replace(" ", "");

@@ -454,7 +454,7 @@ namespace App.Services
         {
             try
             {
-                var message = new Message(Encoding.ASCII.GetBytes(messageString));
+                var message = new Message(Encoding.UTF8.GetBytes(messageString));
                 _log.Debug($"SendingMessage [{eventType}] start: {messageString}");
 
                 if (!string.IsNullOrEmpty(eventType))
