@@ -39,6 +39,7 @@ namespace App.Tests
 
             // a comma-decimal locale, and display timeouts left at 0 (the port's default)
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var timeouts = (Program.Config.DisplayReadTimeout, Program.Config.DisplayWriteTimeout);
             (Program.Config.DisplayReadTimeout, Program.Config.DisplayWriteTimeout) = (0, 0);
             try
             {
@@ -47,7 +48,7 @@ namespace App.Tests
             }
             finally
             {
-                (Program.Config.DisplayReadTimeout, Program.Config.DisplayWriteTimeout) = (1000, 1000);
+                (Program.Config.DisplayReadTimeout, Program.Config.DisplayWriteTimeout) = timeouts;
             }
             Assert.Equal((31.5, 22.1, 90), ((double)message["EInternalTemp"]!, (double)message["EIntakeTemp"]!, (int)message["DBrightness"]!));
             Assert.Null(message["Errors"]);
