@@ -115,7 +115,7 @@ namespace App.Services
                             tryCount++;
 
                             int i = port.ReadByte();
-                            if ((ushort)i == 0) // skip nul chars
+                            if (i == 0) // skip nul chars
                             {
                                 _log.Debug("ReadEcuLine skipping NUL char");
                                 continue;

@@ -842,9 +842,7 @@ namespace App.Services
                 hexString = sb.ToString();
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    string hs = string.Empty;
-
-                    hs = hexString.Substring(i, 2);
+                    string hs = hexString.Substring(i, 2);
                     uint decval = System.Convert.ToUInt32(hs, 16);
                     char character = System.Convert.ToChar(decval);
                     ascii += character;
