@@ -191,7 +191,6 @@ namespace App.Services
             {
                 using (var httpClientHandler = new HttpClientHandler())
                 {
-                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None;
                     using (var client = new HttpClient(httpClientHandler))
                     {
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -219,7 +218,6 @@ namespace App.Services
             {
                 using (var httpClientHandler = new HttpClientHandler())
                 {
-                    httpClientHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None;
                     using (var client = new HttpClient(httpClientHandler))
                     {
                         if (!string.IsNullOrEmpty(accessToken)) {
